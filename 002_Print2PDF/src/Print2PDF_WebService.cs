@@ -12,7 +12,7 @@ namespace Print2PDF
 	/// <summary>
 	/// Print2PDF web service
 	/// </summary>
-	[WebService(Namespace = "http://dalvavia.example/print2pdf/")]
+	[WebService(Namespace = "http://dalvavia.com/print2pdf/")]
 	public class Print2PDF_WebService : System.Web.Services.WebService
 	{
         [DllImport("kernel32.dll", SetLastError = true)]

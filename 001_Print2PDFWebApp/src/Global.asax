@@ -1,0 +1,1 @@
+<%@ Application Inherits="Print2PDF_WebApp.Global" %>

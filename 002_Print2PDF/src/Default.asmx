@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Print2PDF.Print2PDF_WebService" %>
