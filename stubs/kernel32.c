@@ -15,8 +15,6 @@
 #include <mono/metadata/appdomain.h>
 #include <mono/metadata/debug-helpers.h>
 
-#define PIPE_PREFIX "\\\\.\\pipe\\"
-
 static __thread unsigned int last_error;
 
 void *CreateFile(const char *pipeName, unsigned int access, unsigned int share, void *security, unsigned int disposition, unsigned int flags, void *hTemplate)
@@ -24,11 +22,7 @@ void *CreateFile(const char *pipeName, unsigned int access, unsigned int share, 
 	struct sockaddr_un addr = { AF_UNIX };
 	int sock;
 
-	if (strncmp(pipeName, PIPE_PREFIX, strlen(PIPE_PREFIX)) != 0) {
-		last_error = ENOENT;
-		return (void *)-1;
-	}
-	snprintf(addr.sun_path, sizeof(addr.sun_path), "/tmp/%s", pipeName + strlen(PIPE_PREFIX));
+	snprintf(addr.sun_path, sizeof(addr.sun_path), "/tmp/%s", strrchr(pipeName, '\\') + 1);
 	sock = socket(AF_UNIX, SOCK_STREAM, 0);
 	if (sock < 0 || connect(sock, (struct sockaddr *)&addr, sizeof(addr)) != 0) {
 		/* a socket file that nobody listens on is a pipe that does not exist */
