@@ -1,8 +1,9 @@
 /*
- * Stand-in for the two kernel32.dll calls of the Print2PDF web service, for Mono on Linux,
+ * Stand-in for kernel32.dll's CreateFile, as the Print2PDF web service calls it, for Mono on Linux,
  * where there is no kernel32.dll. Mono maps kernel32.dll to __Internal, so this library is
  * loaded with LD_PRELOAD into the ASP.NET host (start.sh).
- * CreateFile opens the named pipe \\.\pipe\NAME as the Unix socket /tmp/NAME. Mono's FileStream
+ * CreateFile opens the named pipe \\.\pipe\NAME as the Unix socket /tmp/NAME, and leaves its error
+ * in errno, which Mono keeps for Marshal.GetLastWin32Error. Mono's FileStream
  * takes only handles that Mono opened itself, so a handle on /dev/null is opened through Mono
  * and the connected socket is put onto its file descriptor.
  */
@@ -15,8 +16,6 @@
 #include <mono/metadata/appdomain.h>
 #include <mono/metadata/debug-helpers.h>
 
-static __thread unsigned int last_error;
-
 void *CreateFile(const char *pipeName, unsigned int access, unsigned int share, void *security, unsigned int disposition, unsigned int flags, void *hTemplate)
 {
 	struct sockaddr_un addr = { AF_UNIX };
@@ -26,7 +25,7 @@ void *CreateFile(const char *pipeName, unsigned int access, unsigned int share, 
 	sock = socket(AF_UNIX, SOCK_STREAM, 0);
 	if (sock < 0 || connect(sock, (struct sockaddr *)&addr, sizeof(addr)) != 0) {
 		/* a socket file that nobody listens on is a pipe that does not exist */
-		last_error = errno == ECONNREFUSED ? ENOENT : errno;
+		errno = errno == ECONNREFUSED ? ENOENT : errno;
 		if (sock >= 0)
 			close(sock);
 		return (void *)-1;
@@ -43,9 +42,4 @@ void *CreateFile(const char *pipeName, unsigned int access, unsigned int share, 
 	dup2(sock, (int)(long)handle);
 	close(sock);
 	return handle;
-}
-
-unsigned int GetLastError(void)
-{
-	return last_error;
 }

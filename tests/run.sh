@@ -103,6 +103,10 @@ test_debug_log() {
 test_soap_convert() {
 	soap_convert hello.txt pdf
 	ok "ConvertFile: 0 and the PDF" has "$tmp/soap" "<ConvertFileResult>0</ConvertFileResult><Output>JVBERi0"
+	touch /tmp/Print2PDF/hello.txt
+	soap_convert hello.txt pdf
+	rm /tmp/Print2PDF/hello.txt
+	ok "ConvertFile: an input file of the same name left behind" has "$tmp/soap" "<ConvertFileResult>0</ConvertFileResult>"
 	soap_convert "" pdf
 	ok "ConvertFile: no file name" has "$tmp/soap" "<ConvertFileResult>1</ConvertFileResult><Report>FileName parameter not specified</Report>"
 	soap_convert hello.txt nosuchformat
@@ -111,11 +115,13 @@ test_soap_convert() {
 	worker
 	soap_convert hello.txt pdf
 	ok "ConvertFile: no worker" has "$tmp/soap" "<ConvertFileResult>100</ConvertFileResult><Report>Could not connect Print2PDF worker process, error 0x2</Report>"
-	python3 -c 'import socket; s = socket.socket(socket.AF_UNIX); s.bind("/tmp/Print2PDF_pipe"); s.listen(1); c = s.accept()[0]; c.recv(65536); c.close()' &
+	# replies nothing, then tells whether the service closed the pipe
+	timeout 20 python3 -c 'import socket; s = socket.socket(socket.AF_UNIX); s.bind("/tmp/Print2PDF_pipe"); s.listen(1); c = s.accept()[0]; c.recv(65536); c.shutdown(socket.SHUT_WR); c.settimeout(5); print(c.recv(1) == b"")' > "$tmp/closed" 2> /dev/null &
 	while [ ! -S /tmp/Print2PDF_pipe ]; do sleep 0.2; done
 	soap_convert hello.txt pdf
-	kill $! 2> /dev/null
+	wait $!
 	ok "ConvertFile: empty worker reply" has "$tmp/soap" "<ConvertFileResult>104</ConvertFileResult>"
+	ok "ConvertFile: the pipe is closed" has "$tmp/closed" True
 	worker stubs/profiles.txt
 }
 

@@ -75,8 +75,9 @@ namespace Print2PDF
 
             Directory.CreateDirectory(Path.GetTempPath() + "Print2PDF");
             // Path.GetFileName drops any directory part of the client's name, so the file is
-            // always written inside the Print2PDF temp folder.
-            string InputPathname = Path.GetTempPath() + "Print2PDF\\" + Path.GetFileName(FileName);
+            // always written inside the Print2PDF temp folder; the unique prefix keeps requests
+            // with the same file name, or a file left behind, from colliding.
+            string InputPathname = Path.GetTempPath() + "Print2PDF\\" + Guid.NewGuid().ToString("N") + "_" + Path.GetFileName(FileName);
 
             StringBuilder OutputPathname = new StringBuilder(Path.ChangeExtension(InputPathname, ".pdf"), 260);
             if (FileName == null||FileName=="")
@@ -153,7 +154,7 @@ namespace Print2PDF
                 // cannot be opened, for example when no worker is listening.
                 if ((hPipe).ToInt32()==-1)
                 {
-                    Error = "Could not connect Print2PDF worker process, error 0x" + GetLastError().ToString("x");
+                    Error = "Could not connect Print2PDF worker process, error 0x" + Marshal.GetLastWin32Error().ToString("x");
                     Response = "";
                     return 100;
                 }
@@ -170,6 +171,7 @@ namespace Print2PDF
                 // from the worker is cut at that point.
                 int bytesRead = fs.Read(DataBuffer, 0, (int)BUFFER_SIZE);
                 Result = Encoding.Unicode.GetString(DataBuffer, 0, bytesRead);
+                fs.Close();
 
                 // An empty reply is taken to mean the worker failed during the conversion, and is
                 // reported as code 104.
