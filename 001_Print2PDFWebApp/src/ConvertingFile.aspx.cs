@@ -132,12 +132,11 @@ namespace Print2PDF_WebApp
 
 		protected override void Render(HtmlTextWriter writer) {
 			bool welbetix = false;
-			// A missing key anywhere in the chain throws and ends in the catch, so the default
-			// links stay.
+			// A missing key gives null, so the default links stay.
 			try
 			{
 				// possibly show WelbeTix links instead of Dalvavia ones, based on installed version
-				Microsoft.Win32.RegistryKey		key	= Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey("Dalvavia").OpenSubKey("Print2PDF");
+				Microsoft.Win32.RegistryKey		key	= Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Dalvavia\\Print2PDF");
 				if (key != null)
 				{
 					string					customID	= (string)key.GetValue("PP_CustomID");
@@ -146,6 +145,7 @@ namespace Print2PDF_WebApp
 						if (customID.ToLower() == "bn")
 							welbetix = true;
 					}
+					key.Close();
 				}
 			}
 			catch
