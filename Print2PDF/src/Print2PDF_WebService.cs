@@ -161,8 +161,7 @@ namespace Print2PDF
 
                 Query = Command + (char)1 + Params;
 
-                // The handle was opened with FILE_FLAG_OVERLAPPED, so the stream is created with
-                // isAsync set to true to match it.
+                // The stream owns the handle, so closing it closes the pipe.
                 FileStream fs = new FileStream(hPipe, System.IO.FileAccess.ReadWrite, true);
                 fs.Write(Encoding.Unicode.GetBytes(Query), 0, Encoding.Unicode.GetByteCount(Query));
 
